@@ -38,7 +38,8 @@ namespace DataVirtualization
         public void Populate(IList<T> newItems)
         {
             int i = 0;
-            var lTargetIndex = 0;
+            // One before the first index, so rows appended to an empty page start at mFirstIndex.
+            var lTargetIndex = mFirstIndex - 1;
             for (i = 0; i < newItems.Count; i++)
             {
                 if (i >= Items.Count)
@@ -88,7 +89,6 @@ namespace DataVirtualization
                             item => item.Data?.Equals(current_item) ?? false).FirstOrDefault();
                         if (item_to_move != null)
                         {
-                            item_to_move.SetIndex(mFirstIndex + i);
                             old_items.Remove(item_to_move);
                         }
                         else
@@ -99,7 +99,6 @@ namespace DataVirtualization
                             }
                             else
                             {
-                                item_to_move.SetIndex(mFirstIndex + i);
                                 // Removed from the cache so one wrapper is never held by a page
                                 // and the cache at once.
                                 _items_cache.Remove(item_to_move.Data);
@@ -109,6 +108,8 @@ namespace DataVirtualization
                         // next new item, or trimmed at the end.
                         old_items.Insert(i, item_to_move);
                     }
+                    // Wrappers shifted by an insert or a removal ahead of them are renumbered too.
+                    old_items[i].SetIndex(mFirstIndex + i);
                 }
                 else
                 {
