@@ -131,7 +131,9 @@ namespace DataVirtualization.Tests
 
             // With no page yet, page 0 is fetched.
             Assert.True(Resets(lCollection, 1, lCollection.UpdateCollection));
+            lProvider.Gate.Reset();
             Assert.Equal("row-0", lCollection[0].Data);
+            lProvider.Gate.Set();
             Assert.True(Resets(lCollection, 1, () => _ = lCollection[150]));
             Assert.True(Resets(lCollection, 1, () => _ = lCollection[249]));
             var lRow0 = lCollection[0];
