@@ -52,6 +52,7 @@ namespace DataVirtualization.Example
             Print(lCollection[160]);
             Print(lCollection[210]);
 
+            // Pages 1 and 2 hold no bound wrapper, so the refresh drops them and re-fetches page 0.
             lProvider.Rows.Insert(0, "cust-new");
             lCollection.UpdateCollection();
             lPagesMerged.Wait(5000);
