@@ -104,7 +104,15 @@ namespace DataVirtualization
                 var lParam = lRequest.Item2;
                 // Runs outside the lock, so AddRequest from the UI thread is not blocked during a
                 // fetch.
-                lAction(lParam);
+                try
+                {
+                    lAction(lParam);
+                }
+                catch (Exception)
+                {
+                    // A fetch or merge that throws leaves its rows loading until the page is asked
+                    // for again, and the loop goes on with the next request.
+                }
                 // Re-signals after each request so the loop keeps draining until the list is
                 // empty. When it is empty, nothing signals and the loop waits.
                 RequestProcessed.Set();

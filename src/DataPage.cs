@@ -85,7 +85,7 @@ namespace DataVirtualization
                     {
                         // Matching uses T's Equals, so T must define value equality for wrappers
                         // to be reused.
-                        var item_to_move = old_items.Where(
+                        var item_to_move = old_items.Skip(i).Where(
                             item => item.Data?.Equals(current_item) ?? false).FirstOrDefault();
                         if (item_to_move != null)
                         {

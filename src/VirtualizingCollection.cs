@@ -199,7 +199,7 @@ namespace DataVirtualization
 
         bool IList.Contains(object value)
         {
-            return Contains((DataWrapper<T>)value);
+            return Contains(value as DataWrapper<T>);
         }
 
         public bool Contains(DataWrapper<T> item)
@@ -221,7 +221,7 @@ namespace DataVirtualization
 
         int IList.IndexOf(object value)
         {
-            return IndexOf((DataWrapper<T>)value);
+            return IndexOf(value as DataWrapper<T>);
         }
 
         public int IndexOf(DataWrapper<T> item)
@@ -246,7 +246,7 @@ namespace DataVirtualization
 
         void IList.Insert(int index, object value)
         {
-            Insert(index, (DataWrapper<T>)value);
+            Insert(index, value as DataWrapper<T>);
         }
 
         public void RemoveAt(int index)

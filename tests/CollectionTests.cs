@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -18,6 +19,7 @@ namespace DataVirtualization.Tests
         public List<string> Rows { get; }
         public ConcurrentQueue<(int, int)> Fetches { get; } = new ConcurrentQueue<(int, int)>();
         public ManualResetEventSlim Gate { get; } = new ManualResetEventSlim(true);
+        public bool FailNext { get; set; }
 
         public RowsProvider(int _count)
         {
@@ -32,6 +34,11 @@ namespace DataVirtualization.Tests
         public IEnumerable<string> FetchRange(int startIndex, int pageCount)
         {
             Gate.Wait();
+            if (FailNext)
+            {
+                FailNext = false;
+                throw new InvalidOperationException("query failed");
+            }
             Fetches.Enqueue((startIndex, pageCount));
             return Rows.Skip(startIndex).Take(pageCount).ToList();
         }
@@ -89,6 +96,13 @@ namespace DataVirtualization.Tests
             Assert.False(lRow.IsLoading);
             Assert.Contains("Data", lNames);
             Assert.Contains("IsLoading", lNames);
+
+            // A fetch that throws leaves its rows loading, and later pages still load.
+            lProvider.FailNext = true;
+            _ = lCollection[150];
+            Assert.True(SpinWait.SpinUntil(() => !lProvider.FailNext, 5000));
+            Assert.True(Resets(lCollection, 1, () => _ = lCollection[205]));
+            Assert.True(lCollection[150].IsLoading);
         }
 
         [Fact]
@@ -199,6 +213,10 @@ namespace DataVirtualization.Tests
             Assert.Equal(150, lCollection.IndexOf(lRow));
             Assert.False(lCollection.Contains(lStranger));
             Assert.Equal(-1, lCollection.IndexOf(lStranger));
+            // A view may ask with an object of its own, such as a placeholder.
+            IList lList = lCollection;
+            Assert.False(lList.Contains(new object()));
+            Assert.Equal(-1, lList.IndexOf(new object()));
         }
 
         [Fact]
@@ -214,6 +232,7 @@ namespace DataVirtualization.Tests
             Assert.Throws<NotSupportedException>(() => lCollection.Clear());
             Assert.Throws<NotSupportedException>(() => lCollection.CopyTo(new DataWrapper<string>[1], 0));
             Assert.Throws<NotSupportedException>(() => lCollection[0] = lRow);
+            Assert.Throws<NotSupportedException>(() => ((IList)lCollection).Insert(0, new object()));
         }
 
         [Fact]
