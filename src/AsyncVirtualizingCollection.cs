@@ -185,8 +185,8 @@ namespace DataVirtualization
         {
             var lPageIndex = (int)_page_index;
             IEnumerable<T> lItems = FetchPage(lPageIndex);
-            var lTestCount = FetchCount();
-            SynchronizationContext.Send(UpdatePage, new object[] { _page_index, lItems, lTestCount });
+            var lCount = FetchCount();
+            SynchronizationContext.Send(UpdatePage, new object[] { _page_index, lItems, lCount });
         }
 
         private void AddPage(object _args)
@@ -269,14 +269,14 @@ namespace DataVirtualization
             {
                 var lPageToUpdate = (int)_param;
                 List<int> lIndexesToRemove = new List<int>();
-                int x = 0;
+                int lPosition = 0;
                 foreach (var item in mRequestCollection)
                 {
                     if (item.Item1 == UpdatePageWork && (int)item.Item2 == lPageToUpdate)
                     {
-                        lIndexesToRemove.Add(x);
+                        lIndexesToRemove.Add(lPosition);
                     }
-                    x++;
+                    lPosition++;
                 }
                 foreach (var index in lIndexesToRemove.Reverse<int>())
                 {

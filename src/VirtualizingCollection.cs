@@ -110,7 +110,7 @@ namespace DataVirtualization
         {
             int pageIndex = _index / PageSize;
             int pageOffset = _index % PageSize;
-            int _count = Count;
+            int lCount = Count;
 
             TouchPage(pageIndex - 1);
             TouchPage(pageIndex + 1);
@@ -120,18 +120,18 @@ namespace DataVirtualization
                 CleanUpPages(new object[] { true });
             }
 
-            RequestPage(pageIndex, _count);
+            RequestPage(pageIndex, lCount);
 
             // Count 250 and PageSize 100 give 2, so page 1 can prefetch page 2 but page 2 can't
             // prefetch page 3.
             if (pageOffset > (PageSize / 2) && pageIndex < (Count / PageSize))
             {
-                RequestPage(pageIndex + 1, _count);
+                RequestPage(pageIndex + 1, lCount);
             }
 
             if (pageOffset < (PageSize / 2) && pageIndex > 0)
             {
-                RequestPage(pageIndex - 1, _count);
+                RequestPage(pageIndex - 1, lCount);
             }
 
             // A page may hold fewer wrappers than the offset, for example after a merge with fewer
@@ -340,27 +340,27 @@ namespace DataVirtualization
         protected void UpdatePage(object _args)
         {
             var lArgs = (object[])_args;
-            var _page_index = (int)lArgs[0];
-            var _items = (IEnumerable<T>)lArgs[1];
-            int _count = (int)lArgs[2];
+            var lPageIndex = (int)lArgs[0];
+            var lItems = (IEnumerable<T>)lArgs[1];
+            int lCount = (int)lArgs[2];
 
             DataPage<T> updatedPage;
             // Creates the page if no pages exist at all, so the very first fetch has a page to
             // merge into.
-            if (Pages.Count == 0 && _count != 0)
+            if (Pages.Count == 0 && lCount != 0)
             {
-                var pageLength = Math.Min(PageSize, _count - (_page_index * PageSize));
-                DataPage<T> lPageToFill = new DataPage<T>(_page_index * PageSize, pageLength);
-                Pages.Add(_page_index, lPageToFill);
+                var pageLength = Math.Min(PageSize, lCount - (lPageIndex * PageSize));
+                DataPage<T> lPageToFill = new DataPage<T>(lPageIndex * PageSize, pageLength);
+                Pages.Add(lPageIndex, lPageToFill);
             }
 
-            if (Pages.TryGetValue(_page_index, out updatedPage))
+            if (Pages.TryGetValue(lPageIndex, out updatedPage))
             {
-                updatedPage.Merge(_items, remaining_items_cache);
+                updatedPage.Merge(lItems, remaining_items_cache);
             }
 
             // Count is set before the Reset so views re-read the new count.
-            Count = _count;
+            Count = lCount;
 
             // Reset, because a merge can insert, move or remove wrappers anywhere.
             CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
