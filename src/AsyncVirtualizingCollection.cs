@@ -11,22 +11,22 @@ using Usuals;
 
 namespace DataVirtualization
 {
-    public class AsyncVirtualizingCollection<T> : VirtualizingCollection<T>, System.ComponentModel.INotifyPropertyChanged, System.IDisposable where T : class
+    public class AsyncVirtualizingCollection<T> : VirtualizingCollection<T>, INotifyPropertyChanged, IDisposable where T : class
     {
         /// <summary>
         /// Manual reset, so once set it stays signaled and every later wait sees the stop. It sits
         /// at index 0 of the wait array, and WaitAny reports the lowest signaled index, so a stop
         /// wins over pending work.
         /// </summary>
-        private System.Threading.ManualResetEvent RequestProcessingStopped
-        { get; } = new System.Threading.ManualResetEvent(false);
+        private ManualResetEvent RequestProcessingStopped
+        { get; } = new ManualResetEvent(false);
 
         /// <summary>
         /// Starts signaled so the first wait returns at once and the queue is checked before
         /// anything sets it.
         /// </summary>
-        private System.Threading.AutoResetEvent RequestProcessed 
-        { get; } = new System.Threading.AutoResetEvent(true);
+        private AutoResetEvent RequestProcessed 
+        { get; } = new AutoResetEvent(true);
 
         private ReaderWriterLockSlim mPagesLock = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
 
@@ -57,7 +57,7 @@ namespace DataVirtualization
                 lOperationStatus = WaitHandle.WaitAny(lEvents, mWaitTimeout);
                 switch (lOperationStatus)
                 {
-                    case (int)WaitHandle.WaitTimeout:
+                    case WaitHandle.WaitTimeout:
                         break;
                     case StopProcessing:
                         // Pending requests are dropped and the loop ends after this pass.
@@ -93,9 +93,7 @@ namespace DataVirtualization
                     var index = n - 1;
                     lRequest = mRequestCollection[index];
                     mRequestCollection.RemoveAt(index);
-                    var lAction = lRequest.Item1;
-                    var lParam = lRequest.Item2;
-                    CleanUpIdenticalRequests(lAction, lParam);
+                    CleanUpIdenticalRequests(lRequest.Item1, lRequest.Item2);
                 }
             }
             if (lRequest != null)

@@ -70,7 +70,6 @@ namespace DataVirtualization
         public void Merge(IEnumerable<T> _new_items, IDictionary<T, DataWrapper<T>> _items_cache)
         {
             IList<DataWrapper<T>> old_items = this.Items;
-            IEqualityComparer<DataWrapper<T>> comparer = new DataWrapperComparer<T>();
             int i = 0;
             foreach (var current_item in _new_items)
             {
@@ -81,7 +80,7 @@ namespace DataVirtualization
                     {
                         current_wrapper.Data = current_item;
                     }
-                    else if (!current_wrapper.Data?.Equals(current_item) ?? false)
+                    else if (!current_wrapper.Data.Equals(current_item))
                     {
                         // Matching uses T's Equals, so T must define value equality for wrappers
                         // to be reused.
@@ -117,12 +116,10 @@ namespace DataVirtualization
                 }
                 i++;
             }
-            var index = i;
-            DataWrapper<T> removed_item = null;
             while (old_items.Count > i)
             {
-                index = old_items.Count - 1;
-                removed_item = old_items[index];
+                var index = old_items.Count - 1;
+                var removed_item = old_items[index];
                 // The first wrapper cached for a given Data is kept.
                 if (removed_item.Data != null && !_items_cache.ContainsKey(removed_item.Data))
                 {

@@ -11,8 +11,7 @@ namespace DataVirtualization
         /// </summary>
         public bool Equals(DataWrapper<T> x, DataWrapper<T> y)
         {
-            var x_data = x?.Data;
-            if (x_data == null || y.Data == null)
+            if (x?.Data == null || y.Data == null)
                 return false;
             return x.Data.Equals(y.Data);
         }
